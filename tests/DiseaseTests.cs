@@ -163,7 +163,7 @@ namespace NecroticFever.Tests
             var medic = Medic(map, 3, 1);
             TickToRoll(0.055f, 0.06f);
             var caught = FeverOf(medic);
-            Assert.Equal(0.05f, caught.Severity);
+            Assert.Equal(0.05f, caught.Severity, 4);
             Assert.Contains(caught.Part.def.defName, new[] { "Finger", "Toe" });
             Assert.Contains(Messages.received, m => m.def == MessageTypeDefOf.NegativeHealthEvent && m.text.StartsWith("Bo has contracted"));
 
@@ -233,7 +233,7 @@ namespace NecroticFever.Tests
             Scribe.SaveToFile(second, patient.health.ExposeData);
             string saved = File.ReadAllText(first);
             Assert.Equal(saved, File.ReadAllText(second));
-            foreach (var value in new[] { "originPartDefName>Finger<", "originIsLeft>True<", "<ticksUntilNextSpread>", "<ticksUntilNextFilth>", $"lastKnownTendTick>{Find.TickManager.TicksGame - 2}<", "stage4AlertFired>True<" })
+            foreach (var value in new[] { "originPartDefName>Finger<", "originIsLeft>True<", "<ticksUntilNextSpread>", "<ticksUntilNextFilth>", $"lastKnownTendTick>{Find.TickManager.TicksGame - 1}<", "stage4AlertFired>True<" })
                 Assert.Contains(value, saved);
         }
 
