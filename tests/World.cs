@@ -21,7 +21,7 @@ namespace NecroticFever.Tests
             while (!File.Exists(Path.Combine(Root, "About", "About.xml")))
                 Root = Path.GetDirectoryName(Root.TrimEnd('/'));
             LoadedModManager.LoadMods(Path.Combine(Root, "stubs", "Core"), Root);
-            Fever = DefDatabase<HediffDef>.GetNamed("NecroticFever");
+            Fever = Def<HediffDef>("NecroticFever");
         }
 
         public static Map NewMap()
@@ -34,7 +34,7 @@ namespace NecroticFever.Tests
             return map;
         }
 
-        public static Pawn NewPawn(string race = "Human") => new Pawn { def = DefDatabase<ThingDef>.GetNamed(race), name = "Ada" };
+        public static Pawn NewPawn(string race = "Human") => new Pawn { def = Def<ThingDef>(race), name = "Ada" };
 
         public static Pawn Spawn(Map map, int x, int z, string race = "Human")
         {
