@@ -1,9 +1,8 @@
 // Does the game's part with the stand-in in stubs/: loads the mod folder, makes a ward with a patient,
-// a medic and a pawn in a medical bed, ticks, tends, saves and loads, asks for the witness thought,
+// a medic and a pawn in a medical bed, ticks, tends, asks for the witness thought,
 // and offers and performs the surgery. Run from the repo root.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using RimWorld;
 using Verse;
@@ -30,7 +29,6 @@ medic.IsColonist = true;
 medic.skills.GetSkill(SkillDefOf.Medicine).Level = 8;
 var resting = Spawn("Cy", new IntVec3(1, 3));
 resting.bed = new Building_Bed { def = DefDatabase<ThingDef>.GetNamed("Bed"), Medical = true };
-map.Spawn(resting.bed, resting.Position);
 
 var finger = human.race.body.AllParts.First(p => p.customLabel == "left thumb");
 var fever = HediffMaker.MakeHediff(disease, patient, finger);
@@ -38,13 +36,7 @@ patient.health.AddHediff(fever, finger);
 fever.Tended(1f);
 for (int i = 0; i < 60000; i++)
     Find.TickManager.DoSingleTick();
-Console.WriteLine($"After a day: {fever.Label} at {fever.Severity:0.000}, stage {fever.CurStageIndex}, tended {fever.IsTended()}");
-
-var save = Path.Combine(Path.GetTempPath(), "NecroticFever.xml");
-Scribe.SaveToFile(save, patient.health.ExposeData);
-Scribe.LoadFromFile(save, patient.health.ExposeData);
-fever = patient.health.hediffSet.GetFirstHediffOfDef(disease);
-Console.WriteLine($"Saved to {save} and loaded: {fever.Label} on the {fever.Part.Label} at {fever.Severity:0.000}");
+Console.WriteLine($"After a day: {disease.label} at {fever.Severity:0.000}, stage {fever.CurStageIndex}, tended {fever.IsTended()}");
 
 var thought = DefDatabase<ThoughtDef>.GetNamed("NecroticFeverWitness").Worker.CurrentState(resting);
 Console.WriteLine($"{resting.LabelShort}'s witness thought: active {thought.Active}, stage {thought.StageIndex}");

@@ -93,7 +93,6 @@ namespace Verse
 
         public List<BodyPartRecord> AllParts => allParts;
 
-        // Links each part to its parent and lists the tree depth first.
         public override void ResolveReferences() => AddPart(corePart, null);
 
         private void AddPart(BodyPartRecord part, BodyPartRecord parent)
@@ -193,7 +192,6 @@ namespace RimWorld
 
     public class MessageTypeDef : Def { }
 
-    /// <summary>Marks a class whose static def fields are filled by name once the defs are loaded.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public class DefOf : Attribute { }
 

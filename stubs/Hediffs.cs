@@ -16,9 +16,7 @@ namespace Verse
 
         public BodyPartRecord Part { get; set; }
         public virtual float Severity { get; set; }
-        public string Label => def.label;
 
-        /// <summary>The last stage whose minSeverity the severity has reached.</summary>
         public int CurStageIndex
         {
             get
@@ -125,7 +123,6 @@ namespace Verse
         }
     }
 
-    /// <summary>A tend holds for baseTendDurationHours of 2500 ticks each.</summary>
     public class HediffComp_TendDuration : HediffComp
     {
         private int tendTicksLeft;
@@ -153,7 +150,6 @@ namespace Verse
         }
     }
 
-    /// <summary>Adds severityPerDay over a day of 60000 ticks.</summary>
     public class HediffComp_SeverityPerDay : HediffComp
     {
         public override void CompPostTick(ref float severityAdjustment) =>
@@ -188,7 +184,6 @@ namespace Verse
 
         public bool HasHediff(HediffDef def) => GetFirstHediffOfDef(def) != null;
 
-        /// <summary>True where a MissingBodyPart lies on the part or on a part above it.</summary>
         public bool PartIsMissing(BodyPartRecord part)
         {
             for (var p = part; p != null; p = p.parent)
@@ -223,7 +218,6 @@ namespace Verse
                 hediff.PostTick();
         }
 
-        /// <summary>Saves each hediff; loading makes each again from its def's class without PostMake.</summary>
         public void ExposeData()
         {
             if (Scribe.mode == LoadSaveMode.Saving)

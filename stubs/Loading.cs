@@ -32,10 +32,6 @@ namespace Verse
         public static List<ModContentPack> RunningMods = new List<ModContentPack>();
         private static readonly List<Action> crossRefs = new List<Action>();
 
-        /// <summary>
-        /// Loads each folder in order, then resolves the defs' cross-references, the defs themselves
-        /// and the DefOf fields. Throws with the file and name where a class, field or def is not found.
-        /// </summary>
         public static void LoadMods(params string[] rootDirs)
         {
             foreach (var rootDir in rootDirs)
@@ -71,7 +67,6 @@ namespace Verse
             return Directory.Exists(dir) ? Directory.GetFiles(dir, "*.xml", SearchOption.AllDirectories).OrderBy(f => f) : Enumerable.Empty<string>();
         }
 
-        // One copy of each assembly: a dll whose name is already loaded is not loaded again.
         private static void LoadAssemblies(string dir)
         {
             if (!Directory.Exists(dir)) return;
@@ -91,11 +86,6 @@ namespace Verse
             throw new InvalidDataException($"{file}: no class named {name}");
         }
 
-        /// <summary>
-        /// Makes a value of the given type from an element: a Class attribute picks a subclass, a
-        /// def is named by its defName and found once all are loaded, a list reads its li children,
-        /// and any other class reads each child into the public field of that name.
-        /// </summary>
         private static void Read(XElement element, Type type, string file, Action<object> set)
         {
             var className = (string)element.Attribute("Class");
@@ -135,14 +125,12 @@ namespace Verse
     {
         public static Dictionary<string, string> keyed = new Dictionary<string, string>();
 
-        /// <summary>The keyed string with {0}, {1}... replaced by the arguments; the key itself where none is loaded.</summary>
         public static string Translate(this string key, params object[] args) =>
             keyed.TryGetValue(key, out var text) ? string.Format(text, args) : key;
     }
 
     public static class ContentFinder<T> where T : class
     {
-        /// <summary>Reads Textures/{itemPath}.png from the first running mod that has it.</summary>
         public static T Get(string itemPath, bool reportFailure = true)
         {
             foreach (var mod in LoadedModManager.RunningMods)
@@ -151,8 +139,6 @@ namespace Verse
                 if (File.Exists(file))
                     return new Texture2D(File.ReadAllBytes(file)) as T;
             }
-            if (reportFailure)
-                Console.WriteLine($"Could not load {typeof(T).Name} at {itemPath}");
             return null;
         }
     }
@@ -202,7 +188,6 @@ namespace Verse
 
     public static class Scribe_Values
     {
-        /// <summary>Writes the value unless it equals the default; reading a missing value gives the default.</summary>
         public static void Look<T>(ref T value, string label, T defaultValue = default)
         {
             if (Scribe.mode == LoadSaveMode.Saving && !Equals(value, defaultValue))

@@ -15,7 +15,6 @@ namespace Verse
         public IntVec3 Position { get; set; }
         public Map Map { get; set; }
         public bool Spawned => Map != null;
-        public virtual string LabelShort => def.label;
     }
 
     public class Pawn : Thing
@@ -33,7 +32,7 @@ namespace Verse
         public bool Dead { get; set; }
         public bool IsColonist { get; set; }
         public RaceProperties RaceProps => def.race;
-        public override string LabelShort => name ?? base.LabelShort;
+        public string LabelShort => name;
 
         public bool InBed() => bed != null;
         public Building_Bed CurrentBed() => bed;
@@ -101,7 +100,6 @@ namespace Verse
 
     public enum RegionType { Set_All }
 
-    /// <summary>The cells from min to max, with walls on the ring around them; more than 1000 cells make it huge.</summary>
     public class Room
     {
         public readonly Map Map;
@@ -126,14 +124,12 @@ namespace Verse
 
     public static class GridsUtility
     {
-        /// <summary>Null outdoors, where no room holds the thing's cell.</summary>
         public static Room GetRoom(this Thing thing, RegionType allowedRegionTypes) =>
             thing.Map?.rooms.FirstOrDefault(r => r.Contains(thing.Position));
     }
 
     public static class GenSight
     {
-        /// <summary>False where a wall lies on a cell of the straight line between the two cells.</summary>
         public static bool LineOfSight(IntVec3 start, IntVec3 end, Map map)
         {
             int steps = Math.Max(Math.Abs(end.x - start.x), Math.Abs(end.z - start.z));

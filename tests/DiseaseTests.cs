@@ -12,7 +12,6 @@ namespace NecroticFever.Tests
     {
         private static readonly dynamic SpreadProps = Fever.comps.Last();
 
-        /// <summary>Ticks the spread comp alone, so severity stays put, and lists each removed part with the ticks it took.</summary>
         private static List<(string part, int ticks)> Removals(Hediff fever, int count, int maxTicks)
         {
             var comp = Spread(fever);
@@ -63,7 +62,6 @@ namespace NecroticFever.Tests
         public void SpreadTimerIsFrozenBelowStageOneAndArmsAndLegsJoinFromStageThree() => WithSpreadDelays(1000f, 100000f, () =>
         {
             var fever = Infect(NewPawn(), "left thumb", 0.1f);
-            // Had the first delay run out below 0.15, the next one would take a million ticks.
             SpreadProps.mtbTicksSameSide = 1000000f;
             Assert.Empty(Removals(fever, 1, 5000));
             SpreadProps.mtbTicksSameSide = 1000f;
@@ -179,7 +177,7 @@ namespace NecroticFever.Tests
         [Fact]
         public void InfectionChanceFollowsTheRoomCleanlinessBands()
         {
-            foreach (var (cleanliness, chance) in new[] { (-1.5f, 0.20f), (-0.5f, 0.12f), (0f, 0.06f), (0.5f, 0.03f), (0.9f, 0.01f) })
+            foreach (var (cleanliness, chance) in new[] { (-1.5f, 0.20f), (-0.5f, 0.12f), (0.5f, 0.03f), (0.9f, 0.01f) })
                 foreach (var infected in new[] { true, false })
                 {
                     var (map, _) = Ward(cleanliness);

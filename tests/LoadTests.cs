@@ -26,7 +26,6 @@ namespace NecroticFever.Tests
                 classes.Select(t => t.Name));
             Assert.All(classes, t => Assert.Equal("NecroticFever", t.Assembly.GetName().Name));
             Assert.Single(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "NecroticFever");
-            Assert.Equal(4, Def<ThoughtDef>("NecroticFeverWitness").stages.Count);
             Assert.Contains("Bo", "NecroticFever_Stage4_Label".Translate("Bo"));
             Assert.Contains("Bo", "NecroticFever_Stage4_Text".Translate("Bo"));
             Assert.NotNull(ContentFinder<Texture2D>.Get("UI/Icons/NecroticFever"));

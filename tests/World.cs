@@ -9,7 +9,6 @@ using Xunit;
 
 namespace NecroticFever.Tests
 {
-    /// <summary>Loads the mod folder once, as the game does, and sets up maps and pawns for the tests.</summary>
     public static class World
     {
         public static readonly string Root;
@@ -45,7 +44,6 @@ namespace NecroticFever.Tests
 
         public static BodyPartRecord Part(Pawn pawn, string label) => pawn.RaceProps.body.AllParts.First(p => p.customLabel == label);
 
-        /// <summary>Adds the disease on the labelled part, or on the whole body for a null label.</summary>
         public static Hediff Infect(Pawn pawn, string partLabel, float severity)
         {
             var part = partLabel == null ? null : Part(pawn, partLabel);
@@ -59,7 +57,6 @@ namespace NecroticFever.Tests
 
         public static HediffComp Spread(Hediff hediff) => ((HediffWithComps)hediff).comps.Single(c => c.GetType().Name == "HediffComp_NecroticSpread");
 
-        /// <summary>A seed whose first Rand.Value lies in [min, max).</summary>
         public static int SeedFor(float min, float max) => Enumerable.Range(0, 1000000).First(seed =>
         {
             Rand.Seed = seed;
@@ -73,7 +70,6 @@ namespace NecroticFever.Tests
                 Find.TickManager.DoSingleTick();
         }
 
-        /// <summary>Ticks up to the next multiple of 600 with its first roll in [min, max).</summary>
         public static void TickToRoll(float min, float max)
         {
             while (Find.TickManager.TicksGame % 600 != 599)
