@@ -24,7 +24,6 @@ namespace Verse
     public class ModContentPack
     {
         public string RootDir;
-        public ModMetaData meta;
     }
 
     public static class LoadedModManager
@@ -38,7 +37,7 @@ namespace Verse
             {
                 var about = Path.Combine(rootDir, "About", "About.xml");
                 var mod = new ModContentPack { RootDir = rootDir };
-                Read(XElement.Load(about), typeof(ModMetaData), about, meta => mod.meta = (ModMetaData)meta);
+                Read(XElement.Load(about), typeof(ModMetaData), about, _ => { });
                 RunningMods.Add(mod);
                 LoadAssemblies(Path.Combine(rootDir, "Assemblies"));
                 foreach (var file in XmlFiles(rootDir, "Defs"))

@@ -37,11 +37,7 @@ namespace NecroticFever.Tests
             SpreadProps.mtbTicksSameSide = sameSide;
             SpreadProps.mtbTicksOppSide = oppSide;
             try { run(); }
-            finally
-            {
-                SpreadProps.mtbTicksSameSide = oldSame;
-                SpreadProps.mtbTicksOppSide = oldOpp;
-            }
+            finally { (SpreadProps.mtbTicksSameSide, SpreadProps.mtbTicksOppSide) = (oldSame, oldOpp); }
         }
 
         [Fact]

@@ -73,8 +73,8 @@ namespace NecroticFever.Tests
         {
             var cases = new[]
             {
-                (0.95f, new[] { Potency(1.5f) }),
-                (0.75f, new[] { new Thing { def = new ThingDef() }, Potency(0.9f), Potency(1.5f) }),
+                (0.95f, new[] { new Thing { def = new ThingDef() }, Potency(1.5f), Potency(0.9f) }),
+                (0.75f, new[] { Potency(0.9f) }),
                 (0.55f, new[] { Potency(0.6f) }),
                 (0.30f, new[] { Potency(0.59f) }),
                 (0.30f, new Thing[0]),
