@@ -51,6 +51,7 @@ namespace NecroticFever.Tests
             Infect(pawn, "left thumb", 0.3f);
             Operate(pawn, "Early", 0.7f, 0.75f, new Thing { def = Def<ThingDef>("MedicineIndustrial") });
             Assert.Null(FeverOf(pawn));
+            Assert.Equal("left hand", Missing(pawn));
             var message = Assert.Single(Messages.received);
             Assert.Same(MessageTypeDefOf.PositiveEvent, message.def);
             Assert.StartsWith("The emergency debridement on Ada was successful. Left hand was removed", message.text);
