@@ -101,10 +101,10 @@ namespace NecroticFever
             // so amputating the limb doesn't cure the patient.
             if (!success)
             {
-                // Migration needs a parent that is not the core; otherwise the hediff keeps its
-                // part and only gains severity in OnFailure.
+                // Migration needs a parent, the core included; a whole-body case keeps its
+                // state and only gains severity in OnFailure.
                 var newHome = limbToRemove?.parent;
-                if (newHome != null && newHome != pawn.RaceProps.body.corePart)
+                if (newHome != null)
                 {
                     // Severity is read before removal and copied onto the new hediff, so only the
                     // part changes; the local is repointed so that OnFailure raises the migrated

@@ -104,7 +104,7 @@ namespace NecroticFever.Tests
             var nearCore = NewPawn();
             Infect(nearCore, "left hand", 0.9f);
             Operate(nearCore, "Mid", 0.5f, 1f);
-            Assert.Equal(("left hand", 0.99f), (FeverOf(nearCore).Part.Label, FeverOf(nearCore).Severity));
+            Assert.Equal(("torso", 0.99f), (FeverOf(nearCore).Part.Label, FeverOf(nearCore).Severity));
         }
     }
 
