@@ -7,7 +7,6 @@
  * the nearest medically skilled colonist and pawns in nearby medical beds. Timers and flags are
  * saved, so a loaded game resumes mid-countdown.
  */
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using RimWorld;
@@ -153,9 +152,8 @@ namespace NecroticFever
             var pawn = PawnOfHediff();
             if (pawn == null) return;
 
-            float sev = parent.Severity;
             // Build a spread queue matching severity.
-            var queue = BuildSpreadQueue(pawn, sev);
+            var queue = BuildSpreadQueue(pawn, parent.Severity);
 
             // At most one part is removed per roll: the first entry that is not already missing,
             // which, given the queue order, is the lowest same-side tier before any opposite-side
@@ -165,8 +163,7 @@ namespace NecroticFever
                 if (!PartIsViable(pawn, part)) continue;
                 // Amputate the part
                 RemovePart(pawn, part);
-                bool oppSide = IsOppositeSide(part);
-                ScheduleNextSpread(sameSide: !oppSide);
+                ScheduleNextSpread(sameSide: !IsOppositeSide(part));
                 return;
             }
 
@@ -437,9 +434,6 @@ namespace NecroticFever
             int interval = FilthIntervalByStage[stage];
             if (interval <= 0) { ticksUntilNextFilth = 3000; return; }
 
-            var cell = pawn.Position;
-            var map = pawn.Map;
-
             // Each spawn picks insect blood with probability 0.6 and ordinary blood otherwise. A
             // missing def skips the spawn, but the timer still resets; e.g. at stage 2 (interval
             // 3000) the next spawn comes 2400 to 3600 ticks later.
@@ -448,7 +442,7 @@ namespace NecroticFever
                 Rand.Value < insectBloodChance ? "Filth_InsectBlood" : "Filth_Blood");
 
             if (filthToSpawn != null)
-                FilthMaker.TryMakeFilth(cell, map, filthToSpawn);
+                FilthMaker.TryMakeFilth(pawn.Position, pawn.Map, filthToSpawn);
 
             // Schedule next spawn
             ticksUntilNextFilth = (int)(interval * Rand.Range(0.8f, 1.2f));

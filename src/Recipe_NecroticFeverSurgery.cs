@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using RimWorld;
 using Verse;
 
@@ -93,9 +92,8 @@ namespace NecroticFever
             // Chosen before the roll, so success and failure remove the same part.
             var limbToRemove = GetLimbToAmputate(pawn, hediff, isEarlyStage);
 
-            float successChance = GetSuccessChance(ingredients);
             // Example: industrial medicine gives 0.75, so a Rand.Value of 0.8 fails.
-            bool success = Rand.Value < successChance;
+            bool success = Rand.Value < GetSuccessChance(ingredients);
 
             // On failure, relocate the disease off the amputated limb and onto its parent,
             // so amputating the limb doesn't cure the patient.
