@@ -88,12 +88,12 @@ namespace NecroticFever
             base.CompPostTick(ref severityAdjustment);
 
             // Strip the hediff if the pawn is no longer organic
-            var p = PawnOfHediff();
+            var pawn = PawnOfHediff();
             // Returns at once after removal, so no spread, alert, filth or infection step runs on
             // that tick.
-            if (p != null && !p.RaceProps.FleshType.isOrganic)
+            if (pawn != null && !pawn.RaceProps.FleshType.isOrganic)
             {
-                p.health.RemoveHediff(parent);
+                pawn.health.RemoveHediff(parent);
                 return;
             }
 
@@ -113,7 +113,7 @@ namespace NecroticFever
                 // The flag is set before the letter is tried, so if the pawn is unspawned at that
                 // moment the alert is not retried later.
                 stage4AlertFired = true;
-                TryFireStage4Alert(p);
+                TryFireStage4Alert(pawn);
             }
 
             // Filth generation
@@ -238,9 +238,9 @@ namespace NecroticFever
         {
             // Example: with a left origin, a part labelled "right hand" has partIsRight true and
             // partSameSide false, so it matches only the opposite-side query.
-            string lbl = (part.customLabel ?? part.def.label ?? "").ToLowerInvariant();
-            bool partIsLeft = lbl.Contains("left");
-            bool partIsRight = lbl.Contains("right");
+            string label = (part.customLabel ?? part.def.label ?? "").ToLowerInvariant();
+            bool partIsLeft = label.Contains("left");
+            bool partIsRight = label.Contains("right");
             if (!partIsLeft && !partIsRight) return true; // core
 
             bool partSameSide = (originIsLeft && partIsLeft) || (!originIsLeft && partIsRight);

@@ -35,7 +35,7 @@ namespace NecroticFever
         // Disease hediff def name
         private const string HediffDefName = "NecroticFever";
 
-        // Which body parts are valid for is based on debuff stage
+        // The parts offered depend on the disease's stage
 
         public override IEnumerable<BodyPartRecord> GetPartsToApplyOn(Pawn pawn, RecipeDef recipe)
         {
@@ -47,7 +47,7 @@ namespace NecroticFever
 
             float sev = hediff.Severity;
 
-            // per-stage version for which valid
+            // Valid per stage
             bool valid = false;
             // Any other recipe using this worker stays invalid, since valid remains false.
             if (recipe.defName == "NecroticFever_Surgery_Early")
@@ -222,13 +222,13 @@ namespace NecroticFever
         private static void OnFailure(Pawn pawn, Hediff hediff, Pawn billDoer, BodyPartRecord removedLimb, bool isEarly)
         {
             // Add to disease severity and display text for failure
-            float lethalSev = hediff.def.lethalSeverity > 0f
+            float maxSeverity = hediff.def.lethalSeverity > 0f
                 ? hediff.def.lethalSeverity - 0.01f
                 : 0.99f;
             // Example: severity 0.60 becomes 0.80; with lethalSeverity 1.0 the cap is 0.99, so the
             // penalty alone never reaches the lethal value. A def without a positive
             // lethalSeverity uses 0.99.
-            hediff.Severity = Math.Min(hediff.Severity + FailureSeverityPenalty, lethalSev);
+            hediff.Severity = Math.Min(hediff.Severity + FailureSeverityPenalty, maxSeverity);
 
             string limb = removedLimb != null ? removedLimb.Label : "the infected tissue";
             string procedure = isEarly ? "debridement" : "amputation";
